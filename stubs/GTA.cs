@@ -150,8 +150,7 @@ namespace GTA
         internal readonly Queue<Keys> Pending = new();
         readonly SemaphoreSlim go = new(0), done = new(0);
         [ThreadStatic] static Script current;
-        DateTime wake;
-        bool waiting;
+        DateTime? wake;
 
         protected Script()
         {
@@ -169,16 +168,15 @@ namespace GTA
             }) { IsBackground = true }.Start();
         }
 
-        internal bool Yielding => waiting && wake <= DateTime.Now;
+        internal bool Yielding => wake <= DateTime.Now;
 
         public static void Wait(int ms)
         {
             var script = current;
             script.wake = DateTime.Now.AddMilliseconds(ms);
-            script.waiting = true;
             script.done.Release();
             script.go.Wait();
-            script.waiting = false;
+            script.wake = null;
         }
 
         public static void Yield() => Wait(0);
