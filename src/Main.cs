@@ -155,6 +155,7 @@ namespace SkateV
                     {
                         // Stepping off by key puts the board back in hand, unlike a fall.
                         StopSkating();
+                        skateboardMelee.Delete();
                         EquipSkateboard();
                     }
                 }

@@ -53,7 +53,7 @@ public class JobTests
         Run("J", "K");
         Assert.True(!Player.IsVisible && Player.Vehicle == Bike && Bike.Alpha == 0 && Clone.AttachedTo == Bike && Board.AttachedTo == Bike);
         Run("J", "K");
-        Assert.True(Player.IsVisible && Bike == null && Clone == null && Board.AttachedTo == Player.Weapons.CurrentWeaponObject);
+        Assert.True(Player.IsVisible && Bike == null && Clone == null && World.All.Count == 3 && Board.AttachedTo == Player.Weapons.CurrentWeaponObject);
     }
 
     [Theory]
