@@ -82,8 +82,9 @@ public class JobTests
         Assert.Equal(Idle, Clone.Animation);
         Run("-Sprint", "+Sprint");
         Assert.Equal("move_strafe@stealth/run_fwd_0_loop", Clone.Animation);
-        Thread.Sleep(750);
+        Run("");
         Assert.Equal(default(GTA.Math.Vector3), Bike.Velocity);
+        Thread.Sleep(750);
         Run("");
         Assert.Equal(Player.ForwardVector * 4, Bike.Velocity);
         Assert.Equal(Idle, Clone.Animation);
