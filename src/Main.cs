@@ -186,7 +186,7 @@ namespace SkateV
             return Function.Call<int>(Hash.GET_HASH_KEY, text);
         }
 
-        public static void TaskPlayAnim(this Ped ped, string animDict, string animFile, int animFlag, int duration)
+        public static void TaskPlayAnim(this Ped ped, string animDict, string animName, int animFlag, int duration)
         {
             Function.Call(Hash.REQUEST_ANIM_DICT, animDict);
             // Waits at most one second for the dictionary; on timeout the animation is skipped
@@ -201,7 +201,7 @@ namespace SkateV
                     return;
                 }
             }
-            Function.Call(Hash.TASK_PLAY_ANIM, ped, animDict, animFile, 8.0f, -4.0f, duration, animFlag, 0.0f, false, false, false);
+            Function.Call(Hash.TASK_PLAY_ANIM, ped, animDict, animName, 8.0f, -4.0f, duration, animFlag, 0.0f, false, false, false);
         }
     }
 }
