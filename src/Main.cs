@@ -46,9 +46,9 @@ namespace SkateV
                     StopSkating();
                 }
 
-                if (!fakeSkateboard.IsInAir)
+                else if (!fakeSkateboard.IsInAir)
                 {
-                    if (Game.IsControlPressed(0, GTA.Control.Jump))
+                    if (Game.IsControlPressed(0, GTA.Control.Jump) && !Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, fakeSkater, "move_crouch_proto", "idle_intro", 3))
                     {
                         fakeSkater.TaskPlayAnim("move_crouch_proto", "idle_intro", 9, -1);
                     }

@@ -22,7 +22,7 @@ namespace GTA.Math
 
 namespace GTA.Native
 {
-    public enum Hash : ulong { CLONE_PED, GET_HASH_KEY, REQUEST_ANIM_DICT, HAS_ANIM_DICT_LOADED, TASK_PLAY_ANIM }
+    public enum Hash : ulong { CLONE_PED, GET_HASH_KEY, REQUEST_ANIM_DICT, HAS_ANIM_DICT_LOADED, TASK_PLAY_ANIM, IS_ENTITY_PLAYING_ANIM }
 
     public static class Function
     {
@@ -35,7 +35,8 @@ namespace GTA.Native
             Hash.GET_HASH_KEY => HashKey(((string)args[0]).ToLowerInvariant()),
             Hash.REQUEST_ANIM_DICT => World.Requested.Add((string)args[0]),
             Hash.HAS_ANIM_DICT_LOADED => World.Loaded.Contains((string)args[0]),
-            Hash.TASK_PLAY_ANIM => ((Ped)args[0]).Animation = args[1] + "/" + args[2],
+            Hash.TASK_PLAY_ANIM => ((Ped)args[0]).Animation = $"{args[1]}/{args[2]}",
+            Hash.IS_ENTITY_PLAYING_ANIM => ((Ped)args[0]).Animation == $"{args[1]}/{args[2]}",
             _ => null
         };
 

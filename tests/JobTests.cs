@@ -14,7 +14,7 @@ public class JobTests
     static Vehicle Bike => World.All.OfType<Vehicle>().SingleOrDefault();
     static Entity Board => World.All.Last();
 
-    // Creates the scripts as the host does, with scripts/SkateV.ini only when given.
+    // Starts the host, with scripts/SkateV.ini only when given.
     void Start(string ini, params string[] lines)
     {
         Directory.CreateDirectory("scripts");
