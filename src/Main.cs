@@ -45,7 +45,6 @@ namespace SkateV
                     UnequipSkateboard();
                     StopSkating();
                 }
-
                 else if (!fakeSkateboard.IsInAir)
                 {
                     if (Game.IsControlPressed(0, GTA.Control.Jump) && !Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, fakeSkater, "move_crouch_proto", "idle_intro", 3))
